@@ -75,12 +75,9 @@ public sealed class DatabaseService
         var source = new DatabaseService(backupPath);
         var items = source.GetItems(true);
         var names = items.ToDictionary(x => x.Id, x => x.Name);
-        int itemsAdded = 0, sessionsAdded = 0, sessionsSkipped = 0;
-        foreach (var item in items.Where(x => GetItemByName(x.Name) == null))
-        {
-            EnsureItemForImport(item.Name, item.Status, null);
-            itemsAdded++;
-        }
+        var itemsBefore = GetItems(true).Count;
+        foreach (var item in items) EnsureItemForImport(item.Name, item.Status, null);
+        int itemsAdded = GetItems(true).Count - itemsBefore, sessionsAdded = 0, sessionsSkipped = 0;
         foreach (var session in source.GetSessions())
         {
             if (SessionExists(session.StartedAt, session.EndedAt, session.LearningItemNameSnapshot, session.DurationSeconds))

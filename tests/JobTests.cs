@@ -90,8 +90,8 @@ public sealed class JobTests : IDisposable
             "3,5,数学,2026/01/04 09:00,2026-01-04 09:30:00,1800,");
         Assert.Equal(new ImportResult(1, 1, 1), _csv.ImportSessions(path));
         Assert.Single(Backups("csv_import_before_sessions"));
-        var math = _database.GetItemByName("数学")!;
-        Assert.Equal(("archived", math.Id, 1800L), (math.Status, _database.GetSessions()[1].LearningItemId, _database.GetSessions()[1].DurationSeconds));
+        var (math, added) = (_database.GetItemByName("数学")!, _database.GetSessions()[1]);
+        Assert.Equal(("archived", math.Id, 1800L), (math.Status, added.LearningItemId, added.DurationSeconds));
     }
 
     [Fact]
